@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.Net;
 using System.Threading.Tasks;
@@ -66,7 +67,7 @@ namespace BlockStarPlanet_Launcher
             string[] files = Directory.GetFiles(rootFolder, "TempFile*.tmp");
             foreach(string f in files)
             {
-                File.Delete(f);
+                TryDeleteFile(f);
             }
 
             string[] newLineArray = { "\r\n" };
@@ -197,7 +198,9 @@ namespace BlockStarPlanet_Launcher
                     sb.Append(" ");
                     for (int i = 0; i < args.Length; i++)
                     {
-                        sb.Append(args[i]);
+                        // quoted, so that an argument with spaces reaches the game whole
+                        string arg = Regex.Replace(args[i], @"(\\*)""", @"$1$1\""");
+                        sb.Append("\"" + Regex.Replace(arg, @"(\\+)$", "$1$1") + "\"");
                         sb.Append(" ");
                     }
                     string gamePath = rootFolder + "BlockStarPlanet.exe";
@@ -342,7 +345,7 @@ namespace BlockStarPlanet_Launcher
                 {
                     File.Delete(file);
                 }
-                catch (UnauthorizedAccessException)
+                catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
                 {
                     // Out of luck
                     debugOutput.Append("File was locked. Wait a second\r\n");
