@@ -71,7 +71,7 @@ namespace BlockStarPlanet_Launcher
             }
 
             string[] newLineArray = { "\r\n" };
-            char[] spaceArray = { '|' };
+            char[] separatorArray = { '|' };
 
             //get content manifest
             List<string> filesToDownload = new List<string>();
@@ -94,7 +94,7 @@ namespace BlockStarPlanet_Launcher
                 //For each file specified in the manifest
                 foreach (string line in lines)
                 {
-                    string[] parts = line.Split(spaceArray, System.StringSplitOptions.RemoveEmptyEntries);
+                    string[] parts = line.Split(separatorArray, System.StringSplitOptions.RemoveEmptyEntries);
                     foreach (string part in parts)
                     {
                         debugOutput.AppendLine("Part: '" + part + "'");
@@ -133,7 +133,7 @@ namespace BlockStarPlanet_Launcher
             {
                 foreach (string download in filesToDownload)
                 {
-                    string[] parts = download.Split(spaceArray, System.StringSplitOptions.RemoveEmptyEntries);
+                    string[] parts = download.Split(separatorArray, System.StringSplitOptions.RemoveEmptyEntries);
                     foreach (string part in parts)
                     {
                         debugOutput.AppendLine("Part: '" + part + "'");
