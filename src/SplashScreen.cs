@@ -84,9 +84,7 @@ namespace BlockStarPlanet_Launcher
                     ServicePointManager.Expect100Continue = true;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     string versionUrl = updaterDomain + "launcher/v4/content.txt?v=" + random.NextDouble().ToString();
-                    Task<string> task = client.DownloadStringTaskAsync(versionUrl);
-                    await task;
-                    versionData = task.Result;
+                    versionData = await client.DownloadStringTaskAsync(versionUrl);
                     debugOutput.AppendLine("Download of VersionData done");
                 }
                 string[] lines = versionData.Split(newLineArray, System.StringSplitOptions.RemoveEmptyEntries);
