@@ -249,7 +249,7 @@ namespace BlockStarPlanet_Launcher
                 //Adjust overall progress for how much of the current download file is done
                 int curFileAmountDownloaded = (int)Math.Round(fileInProgressSize * fileInProgressFractionDownloaded);
                 int bytesDownloaded = amountBytesDownloadedFinishedFiles + curFileAmountDownloaded;
-                float fractionDownloaded = (float)bytesDownloaded / (float)totalAmountBytesToDownload;
+                float fractionDownloaded = (float)bytesDownloaded / totalAmountBytesToDownload;
 
                 //progress bar percent
                 progressBar1.Value = (int)Math.Round(fractionDownloaded * progressBar1.Maximum);
@@ -321,7 +321,7 @@ namespace BlockStarPlanet_Launcher
 
         void DownloadStateChangedHandler(Object sender, DownloadProgressChangedEventArgs e)
         {
-            fileInProgressFractionDownloaded = (float)e.ProgressPercentage / 100.0f;
+            fileInProgressFractionDownloaded = e.ProgressPercentage / 100.0f;
             UpdateSplash();
         }
 
