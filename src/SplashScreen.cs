@@ -293,12 +293,12 @@ namespace BlockStarPlanet_Launcher
                     else if (fileName.Equals("Updater.exe") || !fileName.EndsWith(".exe"))
                     {
                         debugOutput.AppendLine("Attempting to update Updater");
-                        string updaterFile = rootFolder + fileName;
-                        if (File.Exists(updaterFile))
+                        string targetFile = rootFolder + fileName;
+                        if (File.Exists(targetFile))
                         {
-                            TryDeleteFile(updaterFile);
+                            TryDeleteFile(targetFile);
                         }
-                        File.Move(rootFolder + downloadedName, updaterFile);
+                        File.Move(rootFolder + downloadedName, targetFile);
                         debugOutput.AppendLine("Finished updating Updater");
                     }
                     else
